@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Builds everything (installing Mono and Xvfb from Debian's packages when missing), then
+#   ./run.sh test          runs the tests under Xvfb;
+#   ./run.sh COMMAND ...   runs the example.
+set -euo pipefail
+cd "$(dirname "$0")"
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -f /usr/lib/mono/4.5/Mono.WebBrowser.dll ]; then
+  apt-get update
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-runtime mono-devel libmono-system-windows-forms4.0-cil \
+    libmono-system-web4.0-cil libmono-webbrowser4.0-cil xvfb xauth
+fi
+dotnet build OOServer.slnx -v q
+# The plug-in's paths with backslashes stay as they are.
+export MONO_IOMAP=all
+if [ "${1:-}" = test ]; then
+  exec xvfb-run -a dotnet test OOServer.slnx --no-build
+fi
+xvfb-run -a mono example/bin/Debug/net48/example.exe "$@"
