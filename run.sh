@@ -10,8 +10,8 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -f /u
     libmono-system-web4.0-cil libmono-webbrowser4.0-cil xvfb xauth
 fi
 dotnet build OOServer.slnx -v q
-# The plug-in's paths with backslashes stay as they are.
-export MONO_IOMAP=all
+# Mono's WebBrowser loads the stand-in engine; the plug-in's paths with backslashes stay as they are.
+export MONO_BROWSER_ENGINE=webkit MONO_PATH=$PWD/stubs/mono-webkit/bin/Debug/net48 MONO_IOMAP=all
 if [ "${1:-}" = test ]; then
   exec xvfb-run -a dotnet test OOServer.slnx --no-build
 fi
