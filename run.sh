@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds everything (installing Mono and Xvfb from Debian's packages when missing), then
 #   ./run.sh test          runs the tests under Xvfb;
-#   ./run.sh COMMAND ...   runs the example.
+#   ./run.sh COMMAND ...   runs the example against the stand-in site with its sample data.
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -f /usr/lib/mono/4.5/Mono.WebBrowser.dll ]; then
@@ -15,4 +15,9 @@ export MONO_BROWSER_ENGINE=webkit MONO_PATH=$PWD/stubs/mono-webkit/bin/Debug/net
 if [ "${1:-}" = test ]; then
   exec xvfb-run -a dotnet test OOServer.slnx --no-build
 fi
-xvfb-run -a mono example/bin/Debug/net48/example.exe "$@"
+port=${MARKETSITE_PORT:-8642}
+mono stubs/MarketSite/bin/Debug/net48/MarketSite.exe "$port" stubs/MarketSite/sample.txt &
+site=$!
+trap 'kill $site' EXIT
+for i in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
+http_proxy=http://127.0.0.1:$port xvfb-run -a mono example/bin/Debug/net48/example.exe "$@"

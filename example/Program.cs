@@ -54,7 +54,7 @@ namespace Example
             }
             else if (item is Quote q)
             {
-                Console.WriteLine("{0} {1}: last {2} change {3:0.####} open {4:0.####} high {5} low {6} at {7}", q.stock, q.name, q.price.last, q.price.change, q.price.open, q.price.high, q.price.low, q.update_timestamp);
+                Console.WriteLine("{0} {1}: last {2} change {3:0.####} open {4:0.####} high {5} low {6} at {7:yyyy-MM-dd HH:mm:ss}", q.stock, q.name, q.price.last, q.price.change, q.price.open, q.price.high, q.price.low, q.update_timestamp);
             }
             else if (item is Option o)
             {
