@@ -25,7 +25,15 @@ public class SiteFixture : IDisposable
         "option|ENI|2027-01|10|Put|IT02|0.2|0.3|0.25|150|10|-0.01\n" +
         "option|ENI|2027-03|11|Call|IT03|0.1|0.2||40|5|0.02\n" +
         "option|ENI|2027-03|11|Put|IT04||||7|1|0\n" +
-        "option|^FTSEMIB|2027-01|30000|Call|IT05|500|520|510|60|6|1\n";
+        "option|^FTSEMIB|2027-01|30000|Call|IT05|500|520|510|60|6|1\n" +
+        "stock|ENIX|MI|IT0000000001|Eni Rete (Gas)|ENIX|1\n" +
+        "stock|EN3|DE|DE0000000001|Eni S.p.A.|EN3|1\n" +
+        "stock|E||US0000000001|Eni S.p.A. ADR|E|1\n" +
+        "history|ENI|2026-12-07|10.0|10.3|9.9|10.2|1000|10.2\n" +
+        "history|ENI|2026-12-08|10.2|10.5|10.1|10.4|1100|10.4\n" +
+        "history|ENI|2026-12-09|null|null|null|null|0|null\n" +
+        "history|ENI|2026-12-10|10.4|10.6|10.3|10.5|1200|10.5\n" +
+        "history|ENI|2026-12-11|10.5|10.7|10.4|10.6|1300|10.6\n";
 
     public readonly string DataFile = Path.GetTempFileName();
     public readonly string ConfigHome = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -54,7 +62,7 @@ public class Host : IServerHost
     public BackgroundWorker BackgroundWorker { get; } = new BackgroundWorker { WorkerReportsProgress = true };
 }
 
-// Jobs 4 to 6: quotes and option chains from the stand-in site, through new Main() as the host uses it.
+// Jobs 4 to 8: quotes, option chains, history and lookup from the stand-in site, through new Main() as the host uses it.
 public class MarketTests : IClassFixture<SiteFixture>
 {
     private readonly SiteFixture site;
@@ -150,5 +158,22 @@ public class MarketTests : IClassFixture<SiteFixture>
         Assert.Equal(new[] { 20.0, 10.0, 5.0 }, new[] { ".IT01", ".IT02", ".IT03" }.Select(s => Find(chain, s).volume.total));
         Assert.Equal(-0.01, Find(chain, ".IT02").price.change);
         Assert.Equal(new[] { 33, 66, 100, 0 }, progress);
+    }
+
+    [Fact]
+    public void HistoryKeepsTheRangeAndTakesEachOpenFromTheFollowingClose()
+    {
+        ArrayList list = new OOServerBorsaItaliana.Main().GetHistoricalData("ENI", new DateTime(2026, 12, 8), new DateTime(2026, 12, 10));
+        // Newest first; the line of the 9th doesn't parse and is dropped.
+        Assert.Equal(new[] { new DateTime(2026, 12, 10), new DateTime(2026, 12, 8) }, list.Cast<History>().Select(h => h.date));
+        History last = (History)list[0], first = (History)list[1];
+        Assert.Equal(new[] { 10.4, 10.6, 10.3, 10.5, 1200 }, new[] { last.price.open, last.price.high, last.price.low, last.price.close, last.volume.total });
+        Assert.Equal(new[] { 10.4, 10.4 }, new[] { first.price.open, first.price.close });
+    }
+
+    [Fact]
+    public void LookupListsMilanMatchesOnly()
+    {
+        Assert.Equal(new ArrayList { "Eni S.p.A. (ENI)", "Eni Rete [Gas] (ENIX)" }, new OOServerBorsaItaliana.Main().GetStockSymbolLookup("ENI.MI"));
     }
 }

@@ -56,10 +56,12 @@ namespace MarketSite
             List<string[]> data = File.ReadAllLines(dataFile).Where(l => l.Trim() != "" && !l.StartsWith("#")).Select(l => l.Split('|')).ToList();
             string page;
             if (host == "it.finance.yahoo.com" && path == "/q") page = IsinPage(data, query("s") + "." + query("m"));
+            else if (host == "ichart.yahoo.com" && path == "/table.csv") page = HistoryCsv(data, query);
+            else if (host == "finance.yahoo.com" && path == "/lookup") page = LookupPage(data, query("s"));
             else if (host == "www.borsaitaliana.it") page = BorsaPage(data, path, query);
             else page = "<html><body>Not found</body></html>";
             byte[] body = Encoding.UTF8.GetBytes(page);
-            context.Response.ContentType = "text/html; charset=utf-8";
+            context.Response.ContentType = path.EndsWith(".csv") ? "text/csv" : "text/html; charset=utf-8";
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }
@@ -91,6 +93,34 @@ namespace MarketSite
             string[] stock = Records(data, "stock").FirstOrDefault(s => YahooSymbol(s) == symbol);
             if (stock == null) return "<html><body><p>Nessun risultato per " + Encode(symbol) + "</p></body></html>";
             return "<html><body><h1>" + Encode(stock[3]) + " (" + symbol + ")</h1><p>ISIN " + stock[2] + " - Borsa Italiana, Milano</p></body></html>";
+        }
+
+        // history|symbol|date|open|high|low|close|volume|adj close, newest first, from a/b/c to
+        // d/e/f (months counted from 0); a bound that is not given does not limit.
+        private static string HistoryCsv(List<string[]> data, Func<string, string> query)
+        {
+            Func<string, string, string, DateTime, DateTime> date = (m, d, y, none) => y == "" ? none : new DateTime(Int32.Parse(y), Int32.Parse(m) + 1, Int32.Parse(d));
+            DateTime start = date(query("a"), query("b"), query("c"), DateTime.MinValue), end = date(query("d"), query("e"), query("f"), DateTime.MaxValue);
+            StringBuilder csv = new StringBuilder("Date,Open,High,Low,Close,Volume,Adj Close\n");
+            foreach (string[] h in Records(data, "history").Where(h => h[0] + ".MI" == query("s") || h[0] == query("s"))
+                .Select(h => new { day = DateTime.Parse(h[1], CultureInfo.InvariantCulture), h })
+                .Where(x => x.day >= start && x.day <= end).OrderByDescending(x => x.day).Select(x => x.h))
+            {
+                csv.Append(String.Join(",", h.Skip(1)) + "\n");
+            }
+            return csv.ToString();
+        }
+
+        private static string LookupPage(List<string[]> data, string name)
+        {
+            StringBuilder rows = new StringBuilder("<tr><th>Simbolo</th><th>Nome</th></tr>");
+            foreach (string[] stock in Records(data, "stock").Where(s => s[0].IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 || s[3].IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0))
+            {
+                rows.Append("<tr><td><a href=\"/q?s=" + YahooSymbol(stock) + "\">" + YahooSymbol(stock) + "</a></td><td>" + Encode(stock[3]) + "</td></tr>");
+            }
+            return "<html><body><div><br><br><table><tr><td>Yahoo! Finanza</td></tr><tr><td>Ricerca simboli</td></tr><tr><td>" +
+                "<table><tr><td>Azioni</td></tr></table><table><tr><td>" + Encode(name) + "</td></tr><tr><td>Risultati</td></tr><tr><td>" +
+                "<table><tr><td><table>" + rows + "</table></td></tr></table></td></tr></table></td></tr></table></div></body></html>";
         }
 
         private static string BorsaPage(List<string[]> data, string path, Func<string, string> query)
