@@ -12,7 +12,7 @@ using Xunit;
 
 // The stand-in site on a loopback port with the tests' own data, reached through the proxy
 // setting; the ISIN cache goes to a scratch folder.
-public class SiteFixture : IDisposable
+public class SiteFixture
 {
     public const string Data =
         "stock|ENI|MI|IT0003132476|Eni S.p.A.|ENI|1000\n" +
@@ -37,7 +37,6 @@ public class SiteFixture : IDisposable
 
     public readonly string DataFile = Path.GetTempFileName();
     public readonly string ConfigHome = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-    private readonly HttpListener site;
 
     public SiteFixture()
     {
@@ -47,13 +46,8 @@ public class SiteFixture : IDisposable
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        site = MarketSite.Program.Start(port, DataFile);
+        MarketSite.Program.Start(port, DataFile);
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
-    }
-
-    public void Dispose()
-    {
-        site.Stop();
     }
 }
 

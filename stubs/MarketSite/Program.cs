@@ -24,14 +24,14 @@ namespace MarketSite
         }
 
         // Listens on every host name, as a proxy receives requests for foreign hosts.
-        public static HttpListener Start(int port, string dataFile)
+        public static void Start(int port, string dataFile)
         {
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://+:" + port + "/");
             listener.Start();
             new Thread(delegate ()
             {
-                while (listener.IsListening)
+                while (true)
                 {
                     HttpListenerContext context = listener.GetContext();
                     try
@@ -46,7 +46,6 @@ namespace MarketSite
                     }
                 }
             }) { IsBackground = true }.Start();
-            return listener;
         }
 
         private static void Serve(HttpListenerContext context, string dataFile)
