@@ -152,6 +152,19 @@ public class MarketTests : IClassFixture<SiteFixture>
         Assert.Equal(new[] { 20.0, 10.0, 5.0 }, new[] { ".IT01", ".IT02", ".IT03" }.Select(s => Find(chain, s).volume.total));
         Assert.Equal(-0.01, Find(chain, ".IT02").price.change);
         Assert.Equal(new[] { 33, 66, 100, 0 }, progress);
+
+        // The site fails on the detail page of IT06, whose change it cannot render: that option
+        // keeps no details, and the others still get theirs.
+        File.WriteAllText(site.DataFile, SiteFixture.Data + "option|ENI|2027-03|12|Call|IT06|0.1|0.2|0.15|9|9|broken\n");
+        try
+        {
+            chain = server.GetOptionsChain("ENI");
+            Assert.Equal(new[] { 300, 0 }, new[] { ".IT01", ".IT06" }.Select(s => Find(chain, s).open_int));
+        }
+        finally
+        {
+            File.WriteAllText(site.DataFile, SiteFixture.Data);
+        }
     }
 
     [Fact]

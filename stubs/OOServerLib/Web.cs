@@ -124,10 +124,12 @@ namespace OOServerLib.Web
             return ConvertHtmlToXml(DownloadHtmlWebPage(url));
         }
 
-        // The part of the page, wrapped in <html>...</html>.
+        // The part of the page, wrapped in <html>...</html>; null when the download fails or the
+        // part is missing, as DownloadXmlWebPage gives null for a failed download.
         public XmlDocument DownloadXmlPartialWebPage(string url, string start, string end, int index, int count)
         {
-            return ConvertHtmlToXml("<html>" + GetPartialWebPage(DownloadHtmlWebPage(url), start, end, index, count) + "</html>");
+            string part = GetPartialWebPage(DownloadHtmlWebPage(url), start, end, index, count);
+            return part == null ? null : ConvertHtmlToXml("<html>" + part + "</html>");
         }
     }
 
