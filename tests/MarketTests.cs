@@ -176,6 +176,18 @@ public class MarketTests : IClassFixture<SiteFixture>
         History last = (History)list[0], first = (History)list[1];
         Assert.Equal(new[] { 10.4, 10.6, 10.3, 10.5, 1200 }, new[] { last.price.open, last.price.high, last.price.low, last.price.close, last.volume.total });
         Assert.Equal(new[] { 10.4, 10.4 }, new[] { first.price.open, first.price.close });
+
+        // No site answers through a proxy port that nothing listens on: the download fails.
+        IWebProxy proxy = WebRequest.DefaultWebProxy;
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+        try
+        {
+            Assert.Null(new OOServerBorsaItaliana.Main().GetHistoricalData("ENI", new DateTime(2026, 12, 8), new DateTime(2026, 12, 10)));
+        }
+        finally
+        {
+            WebRequest.DefaultWebProxy = proxy;
+        }
     }
 
     [Fact]
