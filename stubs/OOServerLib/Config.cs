@@ -28,7 +28,6 @@ namespace OOServerLib.Config
                         (TValue)Convert.ChangeType(reader.GetAttribute("value"), typeof(TValue));
                 }
             }
-            reader.Close();
         }
 
         // Writes one whole document holding every entry.
