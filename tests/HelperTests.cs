@@ -3,7 +3,7 @@ using System.Collections;
 using OOServerLib.Global;
 using Xunit;
 
-// Jobs 9 and 10: the helpers of the other three plug-ins.
+// The helpers of the other three plug-ins.
 public class HelperTests
 {
     private static ArrayList Days(params double[] highLow)

@@ -56,7 +56,7 @@ public class Host : IServerHost
     public BackgroundWorker BackgroundWorker { get; } = new BackgroundWorker { WorkerReportsProgress = true };
 }
 
-// Jobs 4 to 8: quotes, option chains, history and lookup from the stand-in site, through new Main() as the host uses it.
+// Quotes, option chains, history and lookup from the stand-in site, through new Main() as the host uses it.
 public class MarketTests : IClassFixture<SiteFixture>
 {
     private readonly SiteFixture site;

@@ -4,7 +4,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Jobs 1 to 3: the plug-in as the host creates it.
+// The plug-in as the host creates it.
 public class PluginTests
 {
     private readonly OOServerBorsaItaliana.Main server = new OOServerBorsaItaliana.Main();
